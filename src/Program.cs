@@ -262,4 +262,61 @@ namespace ElreLia
 				File.WriteAllText(Path.Combine(folder,"admin-credential.json"),json.Serialize(new{Version=1,Iterations=210000,Salt=Program.Hex(salt),Hash=Program.Hex(derive.GetBytes(32))}));
 		}
 	}
+
+	public static class Program
+	{
+		[STAThread]
+		public static void Main(){new Application().Run(new SetupWindow());}
+
+		// This PC's identity is the SHA-256 of its name, so it is the same on every call and run here.
+		public static string MachineHash(){return Hex(Hash(Encoding.UTF8.GetBytes(Environment.MachineName)));}
+		public static byte[] Hash(byte[] data){using(var sha=SHA256.Create())return sha.ComputeHash(data);}
+		public static string Hex(byte[] data){return string.Concat(data.Select(b=>b.ToString("x2")));}
+
+		// Every character is compared whatever the result, so the time taken tells nothing of
+		// where a digest or MAC differs.
+		public static bool Equal(string computed, string expected)
+		{
+			if(string.IsNullOrEmpty(computed)||string.IsNullOrEmpty(expected)||computed.Length!=expected.Length)return false;
+			var difference=0;for(var i=0;i<computed.Length;i++)difference|=char.ToLowerInvariant(computed[i])^char.ToLowerInvariant(expected[i]);
+			return difference==0;
+		}
+
+		// A 32-byte key for one purpose ("mac", "enc"): HMAC-SHA256 of the label, keyed with the package key.
+		public static byte[] Derive(byte[] key, string label){using(var hmac=new HMACSHA256(key))return hmac.ComputeHash(Encoding.UTF8.GetBytes(label));}
+
+		// A pasted key brings spaces and line breaks: all white space is dropped and the rest upper-cased.
+		public static string ActivationKey(string text){return new string(text.Where(c=>!char.IsWhiteSpace(c)).ToArray()).ToUpperInvariant();}
+	}
+
+	public class SavedRequest
+	{
+		public string InstallationId, MachineHash, PackageVersion, Company, Mcc;
+	}
+
+	// The activation service's reply, with its member names as JavaScriptSerializer reads them.
+	public class StatusReply
+	{
+		public string state, message, licence, key;
+		public StatusGrant grant;
+		public PackageManifest manifest;
+	}
+
+	public class StatusGrant
+	{
+		public string Company, Mcc;
+	}
+
+	public class PackageManifest
+	{
+		public string version, hmac, sha256;
+		public long size;
+		public PackagePart[] parts;
+	}
+
+	public class PackagePart
+	{
+		public string path, sha256;
+		public long size;
+	}
 }
