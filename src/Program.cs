@@ -146,7 +146,7 @@ namespace ElreLia
 			// Checked before any download, so an existing install is never touched.
 			if(File.Exists(Path.Combine(Target,"ALVIZO.exe")))
 			{status.Text="ALVIZO is already installed for this Windows account. Existing records were not overwritten.";return;}
-			installing=true;install.IsEnabled=false;request.IsEnabled=false;activationKey.IsEnabled=false;string activationFolder=null;
+			installing=true;install.IsEnabled=false;request.IsEnabled=false;activationKey.IsEnabled=false;string stagingFolder=null;
 			try
 			{
 				// The licence is checked again right before download, so the key, licence and
@@ -155,8 +155,8 @@ namespace ElreLia
 				// The manifest allows 1 to 32 parts and 1 to 300,000,000 bytes in total. Each part
 				// is capped at 9,000,000, so 32 parts give at most 288,000,000.
 				if(manifest==null||manifest.version!="2026.11.15.2"||manifest.parts==null||manifest.parts.Length==0||manifest.parts.Length>32||manifest.size<1||manifest.size>300000000)throw new Exception("Package manifest is invalid.");
-				activationFolder=Path.Combine(Storage,"staging-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(activationFolder);
-				var encrypted=Path.Combine(activationFolder,"package.enc");
+				stagingFolder=Path.Combine(Storage,"staging-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stagingFolder);
+				var encrypted=Path.Combine(stagingFolder,"package.enc");
 				using(var output=File.Create(encrypted))
 				{
 					for(var partIndex=0;partIndex<manifest.parts.Length;partIndex++)
@@ -179,7 +179,7 @@ namespace ElreLia
 				// decryption. Its key is derived with "mac" and the cipher key with "enc", so the
 				// two keys always differ.
 				using(var hmac=new HMACSHA256(Program.Derive(key,"mac")))using(var input=File.OpenRead(encrypted))if(!Program.Equal(Program.Hex(hmac.ComputeHash(input)),manifest.hmac))throw new Exception("Package integrity verification failed.");
-				var zip=Path.Combine(activationFolder,"application.zip");
+				var zip=Path.Combine(stagingFolder,"application.zip");
 				// The first 16 bytes of package.enc are the IV. The CryptoStream then reads on
 				// from byte 16, so the IV is never decrypted as data.
 				using(var aes=Aes.Create()){aes.Key=Program.Derive(key,"enc");aes.Mode=CipherMode.CBC;aes.Padding=PaddingMode.PKCS7;using(var input=File.OpenRead(encrypted)){var iv=new byte[16];if(input.Read(iv,0,16)!=16)throw new Exception("Invalid package IV.");aes.IV=iv;using(var stream=new CryptoStream(input,aes.CreateDecryptor(),CryptoStreamMode.Read))using(var output=File.Create(zip))await stream.CopyToAsync(output);}}
@@ -187,7 +187,7 @@ namespace ElreLia
 				// before any entry is extracted.
 				Array.Clear(key,0,key.Length);approved.key=null;using(var input=File.OpenRead(zip))using(var sha=SHA256.Create())if(!Program.Equal(Program.Hex(sha.ComputeHash(input)),manifest.sha256))throw new Exception("Application archive verification failed.");
 				status.Text="Installing ALVIZO…";
-				var staging=Path.Combine(activationFolder,"application");Directory.CreateDirectory(staging);
+				var staging=Path.Combine(stagingFolder,"application");Directory.CreateDirectory(staging);
 				using(var archive=System.IO.Compression.ZipFile.OpenRead(zip))foreach(var entry in archive.Entries)
 				{
 					// The trailing separator stops a sibling folder such as "application2" from
@@ -228,10 +228,10 @@ namespace ElreLia
 				installing=false;install.IsEnabled=true;request.IsEnabled=true;activationKey.IsEnabled=true;
 				// This runs on success too. By then staging has moved away, but package.enc and
 				// application.zip remain and are removed here.
-				if(activationFolder!=null && Directory.Exists(activationFolder))
+				if(stagingFolder!=null && Directory.Exists(stagingFolder))
 				{
 				    try {
-				        var staging = Path.GetFullPath(activationFolder);
+				        var staging = Path.GetFullPath(stagingFolder);
 				        var parent = Path.GetFullPath(Storage) + Path.DirectorySeparatorChar;
 				        // The delete runs only for a path under Storage. Cleanup errors are
 				        // swallowed so the install message stays as set.
