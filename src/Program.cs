@@ -95,8 +95,8 @@ namespace ElreLia
 		{
 			panel.Children.Add(new System.Windows.Controls.TextBlock{Text=label,FontSize=17,Margin=new Thickness(0,12,0,5)});
 			field.Height=40;field.FontSize=20;
-			if(field is System.Windows.Controls.PasswordBox) ((System.Windows.Controls.PasswordBox)field).MaxLength=128;
-			if(field is System.Windows.Controls.TextBox) ((System.Windows.Controls.TextBox)field).MaxLength=254;
+			if(field is System.Windows.Controls.PasswordBox passwordBox) passwordBox.MaxLength=128;
+			if(field is System.Windows.Controls.TextBox textBox) textBox.MaxLength=254;
 			panel.Children.Add(field);
 		}
 
